@@ -1,9 +1,9 @@
 using Newtonsoft.Json;
-using NPOI.OpenXmlFormats.Dml.Diagrams;
 using NPOI.SS.Formula.Functions;
 using NPOI.XSSF.Streaming.Values;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -19,7 +19,7 @@ namespace DataCenterPlug
     {
         #region 私有属性
 
-        private const string ServerPath = "http://203.0.113.10:8000";
+        private static readonly string ServerPath = ConfigurationManager.AppSettings["ServerPath"] ?? "http://203.0.113.10:8000";
 
         DataCache m_dataCache = new DataCache();
         static DataManager m_instance = null;
@@ -168,6 +168,7 @@ namespace DataCenterPlug
                     if (ret.status == 0)
                     {
                         needCheckLogin = false;
+                        m_isOnline = true;
                     }
                 }
                 else
@@ -2469,7 +2470,7 @@ namespace DataCenterPlug
                     item.create = info.create;
                     all.Add(item);
                 }
-                result.totalPage = all.Count;
+                result.totalPage = all.Count == 0 ? 1 : ((all.Count - 1) / page + 1);
                 int to = index * page;
                 for (int i = (index-1) * page; i < to; i++)
                 {
@@ -2480,7 +2481,7 @@ namespace DataCenterPlug
             }
 
             error = "网络错误";
-            SearchOrderEntity info = new SearchOrderEntity()
+            SearchOrderEntity entity = new SearchOrderEntity()
             {
                 key=key,
                 status= status.HasValue ? status.Value : 0,
@@ -2489,7 +2490,7 @@ namespace DataCenterPlug
                 page = page 
             };
 
-            EntityReturn<SearchResult<SearchOrderBack>> ret = PostInterface<SearchResult<SearchOrderBack>>("/Manager/SearchOrder", info);
+            EntityReturn<SearchResult<SearchOrderBack>> ret = PostInterface<SearchResult<SearchOrderBack>>("/Manager/SearchOrder", entity);
             if (ret != null)
             {
                 if (ret.status == 0)
