@@ -231,8 +231,20 @@ namespace DataCenterPlug.Stubs
             return exts;
         }
 
-        void FillRecord(DeviceRecordBack r, ImportDeviceRecordEntity p)
+        List<MaterielItemsInfo> ItemsOf(string materiels)
         {
+            return JsonConvert.DeserializeObject<List<int>>(materiels).Select(id => Find(m_items, i => i.id == id)).ToList();
+        }
+
+        /// <summary>
+        /// 填写版本记录，r 为 null 时新建
+        /// </summary>
+        DeviceRecordBack FillRecord(DeviceRecordBack r, ImportDeviceRecordEntity p)
+        {
+            if (r == null)
+            {
+                m_records.Add(r = new DeviceRecordBack { id = m_nextID++, createTime = DateTime.Now });
+            }
             r.type = p.type;
             r.deviceName = p.device;
             r.carSeries = p.series;
@@ -253,6 +265,7 @@ namespace DataCenterPlug.Stubs
                 r.reserve3 = a.r3;
             }
             r.updateTime = DateTime.Now;
+            return r;
         }
 
         /// <summary>
@@ -370,19 +383,15 @@ namespace DataCenterPlug.Stubs
                 case "AddDeviceRecord":
                     {
                         AddDeviceRecordEntity p = Param<AddDeviceRecordEntity>(form);
-                        List<MaterielItemsInfo> items = JsonConvert.DeserializeObject<List<int>>(p.materiels).Select(id => Find(m_items, i => i.id == id)).ToList();
-                        DeviceRecordBack record = new DeviceRecordBack { id = m_nextID++, createTime = now };
-                        FillRecord(record, p);
-                        m_records.Add(record);
+                        List<MaterielItemsInfo> items = ItemsOf(p.materiels);
+                        DeviceRecordBack record = FillRecord(null, p);
                         return new AddRadarBack { id = record.id, items = SetDeviceItems(record.id, items) };
                     }
                 case "ModifyDeviceRecord":
                     {
                         ModifyRadarEntity p = Param<ModifyRadarEntity>(form);
-                        List<MaterielItemsInfo> items = JsonConvert.DeserializeObject<List<int>>(p.materiels).Select(id => Find(m_items, i => i.id == id)).ToList();
-                        DeviceRecordBack record = Find(m_records, r => r.id == p.id);
-                        FillRecord(record, p);
-                        return SetDeviceItems(record.id, items);
+                        List<MaterielItemsInfo> items = ItemsOf(p.materiels);
+                        return SetDeviceItems(FillRecord(Find(m_records, r => r.id == p.id), p).id, items);
                     }
                 case "DeleteDeviceRecord":
                     {
@@ -412,9 +421,7 @@ namespace DataCenterPlug.Stubs
                                 items.Add(item);
                             }
                         }
-                        DeviceRecordBack record = new DeviceRecordBack { id = m_nextID++, createTime = now };
-                        FillRecord(record, p);
-                        m_records.Add(record);
+                        DeviceRecordBack record = FillRecord(null, p);
                         SetDeviceItems(record.id, items);
                         return record.id.ToString();
                     }
