@@ -65,7 +65,7 @@ namespace DataCenterPlug
                 //如果实例已经存在则忽略当前进程
                 if (process.Id == current.Id) continue;
                 string location = Assembly.GetExecutingAssembly().Location.Replace("/", "\\");
-                if (location == current.MainModule.FileName)
+                if (location == process.MainModule.FileName)
                 {
                     //返回已经存在的进程
                     return process;
@@ -911,7 +911,7 @@ namespace DataCenterPlug
             {
                 return ChangeData(dat);
             }
-            else
+            else if (dat != null)
             {
                 foreach (DataCache.Temp_Materiels.MaterielModelTag m in dat.models)
                 {
@@ -2037,12 +2037,12 @@ namespace DataCenterPlug
         {
             string[] files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
             AppendLog(string.Format("开始导入更新文件，数量： {0}", files.Length));
-            string root = Path.GetFullPath(dir);
+            string root = Path.GetFullPath(dir).TrimEnd('\\', '/');
             int num = 0;
             int aok = 0;
             foreach (string f in files)
             {
-                string from = f.Substring((root + "\\").Length);
+                string from = Path.GetFullPath(f).Substring((root + "\\").Length);
                 string fileName = Path.GetFileName(from);
                 string fileGroup = Path.GetDirectoryName(from);
                 if (!string.IsNullOrEmpty(groupName))
@@ -2229,12 +2229,12 @@ namespace DataCenterPlug
         {
             string[] files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories);
             AppendLog(string.Format("开始导入其它文件，数量： {0}", files.Length));
-            string root = Path.GetFullPath(dir);
+            string root = Path.GetFullPath(dir).TrimEnd('\\', '/');
             int num = 0;
             int aok = 0;
             foreach(string f in files)
             {
-                string from = f.Substring((root+"\\").Length);
+                string from = Path.GetFullPath(f).Substring((root+"\\").Length);
                 string fileName = Path.GetFileName(from);
                 string fileGroup = Path.GetDirectoryName(from);
                 if(!string.IsNullOrEmpty(groupName))

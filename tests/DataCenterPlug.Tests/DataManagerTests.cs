@@ -112,6 +112,7 @@ namespace DataCenterPlug.Tests
             Assert.True(F.Manager.ClearDB());
             Assert.Empty(F.Manager.GetUpdateFiles().files);
             Assert.Empty(F.Manager.GetSavedCustomInfos());
+            Assert.Null(F.Manager.GetMaterielInfos("组"));
 
             F.Resync(() => Assert.Null(F.Manager.GetOtherFileInfos(out error)));
             Assert.Null(F.Manager.GetUpdateFiles().files.Single(f => f.name == name).datas);
