@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using NPOI.SS.Formula.Functions;
-using NPOI.XSSF.Streaming.Values;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -853,7 +851,7 @@ namespace DataCenterPlug
             {
                 while (!m_mainForm.IsHandleCreated)
                 {
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                 }
                 if (!LoginFunction())
                 {
