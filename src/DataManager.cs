@@ -27,7 +27,7 @@ namespace DataCenterPlug
         bool m_isOnline = false;
         
         // 第二种办法。找到假如存在一个实例的情况下关闭掉其它的实例，保证永远只有一个实例窗体。
-        const int SW_SHOWNOMAL = 1;
+        const int SW_SHOWNORMAL = 1;
 
         [DllImport("User32.dll")]
         private static extern bool ShowWindowAsync(IntPtr hWnd, int cmdShow);
@@ -49,11 +49,11 @@ namespace DataCenterPlug
 
         static void HandleRunningInstance(Process instance)
         {
-            ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNOMAL); //显示
+            ShowWindowAsync(instance.MainWindowHandle, SW_SHOWNORMAL); //显示
             SetForegroundWindow(instance.MainWindowHandle); //当到最前端
         }
 
-        static Process RuningInstance()
+        static Process RunningInstance()
         {
             Process current = Process.GetCurrentProcess();
             Process[] processes = Process.GetProcessesByName(current.ProcessName);//获取指定的进程名
@@ -123,7 +123,7 @@ namespace DataCenterPlug
             return null;
         }
 
-        byte[] Donwload(string interfaceName, EntityBase param)
+        byte[] Download(string interfaceName, EntityBase param)
         {
             string error = null;
             return HttpFunction.Post(ServerPath + interfaceName, param, ref error);
@@ -835,7 +835,7 @@ namespace DataCenterPlug
         {
             m_loginCallback = loginCallback;
             m_mainForm = formMain;
-            var instance = RuningInstance();
+            var instance = RunningInstance();
             if (instance != null)
             {
                 HandleRunningInstance(instance);
@@ -1895,7 +1895,7 @@ namespace DataCenterPlug
             {
                 temp_SaveDeviceRecord = new DataCache.Temp_SaveDeviceRecord() { records = new List<HashSet<int>>() };
             }
-            List<List<DeviceRecord>> resut = new List<List<DeviceRecord>>();
+            List<List<DeviceRecord>> result = new List<List<DeviceRecord>>();
             DataCache.Temp_Materiels materiels = m_dataCache.GetTempValue<DataCache.Temp_Materiels>();
             DataCache.Temp_DeviceRecord radar = m_dataCache.GetTempValue<DataCache.Temp_DeviceRecord>();
             if (null != materiels && null != radar)
@@ -1916,11 +1916,11 @@ namespace DataCenterPlug
                     }
                     if (l.Count > 0)
                     {
-                        resut.Add(l);
+                        result.Add(l);
                     }
                 }
             }
-            return resut;
+            return result;
         }
         public void SaveCustomInfo(int type, string info)
         {
@@ -2037,7 +2037,7 @@ namespace DataCenterPlug
             AppendLog(string.Format("开始导入更新文件，数量： {0}", files.Length));
             string root = Path.GetFullPath(dir).TrimEnd('\\', '/');
             int num = 0;
-            int aok = 0;
+            int success = 0;
             foreach (string f in files)
             {
                 string from = Path.GetFullPath(f).Substring((root + "\\").Length);
@@ -2052,14 +2052,14 @@ namespace DataCenterPlug
                 if (AddUpdateFiles(fileName, fileGroup, datas, out error) != null)
                 {
                     AppendLog(string.Format("{0}.{1} : 导入成功", ++num, from));
-                    aok++;
+                    success++;
                 }
                 else
                 {
                     AppendLog(string.Format("{0}.{1} : 导入失败：{2}", ++num, from, error));
                 }
             }
-            AppendLog(string.Format("导入更新文件结束, 完成 {0}/{1} ...", aok, files.Length));
+            AppendLog(string.Format("导入更新文件结束, 完成 {0}/{1} ...", success, files.Length));
         }
         /// <summary>
         /// 删除更新文件
@@ -2154,7 +2154,7 @@ namespace DataCenterPlug
                 DownloadUpdateFileEntity info = new DownloadUpdateFileEntity();
                 info.id = fileInfo.file;
 
-                var datas = Donwload("/Manager/DownloadUpdateFile", info);
+                var datas = Download("/Manager/DownloadUpdateFile", info);
                 if(datas != null)
                 {
                     string md5 = Comm.MD5(datas);
@@ -2189,15 +2189,15 @@ namespace DataCenterPlug
         public FileInfos GetOtherFileInfos(out string error)
         {
             error = "网络错误";
-            var up = PostInterface<List<OtherFileInfoBack>>("/Manager/GetOtherFileList", new EntityEmpty());
-            if (null != up)
+            var ret = PostInterface<List<OtherFileInfoBack>>("/Manager/GetOtherFileList", new EntityEmpty());
+            if (null != ret)
             {
-                if (up.status == 0)
+                if (ret.status == 0)
                 {
-                    List<OtherFileInfoBack> info = up.result;
+                    List<OtherFileInfoBack> info = ret.result;
                     return ChangeData(info);
                 }
-                error = up.errorMsg;
+                error = ret.errorMsg;
             }
             return null;
         }
@@ -2229,7 +2229,7 @@ namespace DataCenterPlug
             AppendLog(string.Format("开始导入其它文件，数量： {0}", files.Length));
             string root = Path.GetFullPath(dir).TrimEnd('\\', '/');
             int num = 0;
-            int aok = 0;
+            int success = 0;
             foreach(string f in files)
             {
                 string from = Path.GetFullPath(f).Substring((root+"\\").Length);
@@ -2244,14 +2244,14 @@ namespace DataCenterPlug
                 if (AddOtherFile(fileName, fileGroup, datas, out error))
                 {
                     AppendLog(string.Format("{0}.{1} : 导入成功", ++num, from));
-                    aok++;
+                    success++;
                 }
                 else
                 {
                     AppendLog(string.Format("{0}.{1} : 导入失败：{2}", ++num, from, error));
                 }
             }
-            AppendLog(string.Format("导入其它文件结束, 完成 {0}/{1} ...", aok ,files.Length));
+            AppendLog(string.Format("导入其它文件结束, 完成 {0}/{1} ...", success ,files.Length));
         }
         public bool DeleteOtherFile(FileInfos.InfoBase info, out string error)
         {
@@ -2498,22 +2498,22 @@ namespace DataCenterPlug
                     SearchResult<OrderInfo> result = new SearchResult<OrderInfo> { index = back.index, page = back.page, totalPage = back.totalPage, result = new List<OrderInfo>() };
                     foreach(SearchOrderBack item in back.result)
                     {
-                        OrderInfo info2 = new OrderInfo();
-                        info2.id = item.id;
-                        info2.searchKey = item.searchKey;
-                        info2.carModel = item.carModel;
-                        info2.orderNum = item.orderNum;
-                        info2.radar = FindDeviceRecord(item.radarID);
-                        info2.radarInfo = item.radarInfo;
-                        info2.image = FindDeviceRecord(item.imageID);
-                        info2.imageInfo = item.imageInfo;
-                        info2.commInfo = item.commInfo;
-                        info2.status = item.status;
-                        info2.remarks = item.remarks;
-                        info2.user = item.user;
-                        info2.update = item.update;
-                        info2.create = item.create;
-                        result.result.Add(info2);
+                        OrderInfo order = new OrderInfo();
+                        order.id = item.id;
+                        order.searchKey = item.searchKey;
+                        order.carModel = item.carModel;
+                        order.orderNum = item.orderNum;
+                        order.radar = FindDeviceRecord(item.radarID);
+                        order.radarInfo = item.radarInfo;
+                        order.image = FindDeviceRecord(item.imageID);
+                        order.imageInfo = item.imageInfo;
+                        order.commInfo = item.commInfo;
+                        order.status = item.status;
+                        order.remarks = item.remarks;
+                        order.user = item.user;
+                        order.update = item.update;
+                        order.create = item.create;
+                        result.result.Add(order);
                     }
                     return result;
                 }
