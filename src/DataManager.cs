@@ -212,7 +212,7 @@ namespace DataCenterPlug
                     }
                     else
                     {
-                        AppendLog(string.Format("登录失败：网络错误！"));
+                        AppendLog("登录失败：网络错误！");
                     }
                 }
             }
@@ -400,7 +400,7 @@ namespace DataCenterPlug
             }
             else
             {
-                AppendLog(string.Format("网络错误，数据更新失败！！！"));
+                AppendLog("网络错误，数据更新失败！！！");
             }
         }
         #region 数据转换方法
@@ -1108,8 +1108,7 @@ namespace DataCenterPlug
             {
                 if (ret.status == 0)
                 {
-                    int? ret_id = ret.result;
-                    outID = ret_id.Value;
+                    outID = ret.result.Value;
                     DataCache.Temp_Materiels temp_Materiels = m_dataCache.GetTempValue<DataCache.Temp_Materiels>();
                     if (null == temp_Materiels) temp_Materiels = new DataCache.Temp_Materiels { models = new List<DataCache.Temp_Materiels.MaterielModelTag>() };
 
@@ -1794,7 +1793,6 @@ namespace DataCenterPlug
             {
                 if (ret.status == 0)
                 {
-                    AddRadarBack back = ret.result;
                     DataCache.Temp_DeviceRecord temp_DeviceRecord = m_dataCache.GetTempValue<DataCache.Temp_DeviceRecord>();
                     if (temp_DeviceRecord == null)
                     {
@@ -2194,8 +2192,7 @@ namespace DataCenterPlug
             {
                 if (ret.status == 0)
                 {
-                    List<OtherFileInfoBack> info = ret.result;
-                    return ChangeData(info);
+                    return ChangeData(ret.result);
                 }
                 error = ret.errorMsg;
             }
@@ -2644,7 +2641,7 @@ namespace DataCenterPlug
                 }
                 else
                 {
-                    return string.Format("网络错误");
+                    return "网络错误";
                 }
             });
         }
