@@ -1338,14 +1338,14 @@ namespace DataCenterPlug
             {
                 foreach (DataCache.Temp_DeviceRecord.Record record in dat.records)
                 {
-                    if (productType == 1)
+                    if (productType == (int)DeviceRecord.DeviceType.radar)
                     {
                         if (record.type == DataCache.Temp_DeviceRecord.DeviceType.radar)
                         {
                             devs.Add(record.deviceName);
                         }
                     }
-                    else if (productType == 2)
+                    else if (productType == (int)DeviceRecord.DeviceType.image)
                     {
                         if (record.type == DataCache.Temp_DeviceRecord.DeviceType.image)
                         {
@@ -1450,14 +1450,14 @@ namespace DataCenterPlug
                     {
                         continue;
                     }
-                    if (productType == 1)
+                    if (productType == (int)DeviceRecord.DeviceType.radar)
                     {
                         if (record.type == DataCache.Temp_DeviceRecord.DeviceType.radar)
                         {
                             devs.Add(record.deviceName);
                         }
                     }
-                    else if (productType == 2)
+                    else if (productType == (int)DeviceRecord.DeviceType.image)
                     {
                         if (record.type == DataCache.Temp_DeviceRecord.DeviceType.image)
                         {
@@ -1489,14 +1489,14 @@ namespace DataCenterPlug
             int total = 0;
             foreach (DataCache.Temp_DeviceRecord.Record record in radar.records)
             {
-                if (productType == 1)
+                if (productType == (int)DeviceRecord.DeviceType.radar)
                 {
                     if (record.type != DataCache.Temp_DeviceRecord.DeviceType.radar)
                     {
                         continue;
                     }
                 }
-                else if (productType == 2)
+                else if (productType == (int)DeviceRecord.DeviceType.image)
                 {
                     if (record.type != DataCache.Temp_DeviceRecord.DeviceType.image)
                     {
@@ -2616,7 +2616,7 @@ namespace DataCenterPlug
                 AddDic(ref param, info);
 
                 ImportDeviceRecordEntity entity = new ImportDeviceRecordEntity();
-                entity.type = isRadar ? 1 : 2;
+                entity.type = (int)(isRadar ? DeviceRecord.DeviceType.radar : DeviceRecord.DeviceType.image);
                 entity.device = info[0].DeviceName;
                 entity.series = info[0].CarSeries;
                 entity.s_name = info[0].CarSeriesName;
