@@ -2289,7 +2289,7 @@ namespace DataCenterPlug
         }
         #endregion
 
-        #region 第三步单据管理
+        #region 单据管理
         public bool CreateOrder(bool isLocal, string searchKey, string carModel, int radarID, string radarInfo, int imageID, string imageInfo, string commInfo, string remarks, out string error)
         {
             if (isLocal)
